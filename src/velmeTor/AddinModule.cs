@@ -91,6 +91,11 @@ namespace velmeTor {
 
         private void AddinModule_AddinBeginShutdown(object sender, EventArgs e)
         {
+            // Logs the archive session shared by all panes out.
+            if (ADXOlMiteNexInfo.miteNexApi.isConnected())
+            {
+                ADXOlMiteNexInfo.miteNexApi.disconnect();
+            }
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace velmeTor
                             // Mails with no message id fall back to a lookup from subject, sender,
                             // first recipient and sent time, and the same value is used for both
                             // ids.
-                            if (checkmailid == null || checkmailid.Length == 0)
+                            if (string.IsNullOrEmpty(getMessageId(item, false)))
                             {
                                 string emailreceiver = null;
                                 if (item.Recipients.Count > 0)
