@@ -71,13 +71,16 @@ namespace ArchiveServer
             if (command == "searchMail") { Write(response, JsonConvert.SerializeObject(Search(JsonConvert.DeserializeObject<SearchTypes>(body)))); return; }
             var dao = JsonConvert.DeserializeObject<MiteNexMailDAO>(body);
             var mail = mails.FirstOrDefault(m => m.id == dao.id && m.archiveTimestamp == dao.archiveTs);
-            bool done = mail != null;
-            if (done && command == "markDeletion") mail.status = 1;
-            else if (done && command == "undoDeletion" && mail.status != 0) mail.status = 0;
-            else if (done && command == "skipDeadLine" && mail.status == 1) mail.status = 2;
-            else if (command == "markDeletion" || command == "undoDeletion" || command == "skipDeadLine") done = false;
-            else { response.StatusCode = 404; return; }
-            Write(response, done ? "true" : "false");
+            int status;
+            switch (command)
+            {
+                case "markDeletion": status = mail != null ? 1 : -1; break;
+                case "undoDeletion": status = mail != null && mail.status != 0 ? 0 : -1; break;
+                case "skipDeadLine": status = mail != null && mail.status == 1 ? 2 : -1; break;
+                default: response.StatusCode = 404; return;
+            }
+            if (status >= 0) mail.status = status;
+            Write(response, status >= 0 ? "true" : "false");
         }
 
         MiteNexResult Search(SearchTypes search)
