@@ -123,7 +123,8 @@ namespace RedemptionCOM
             get
             {
                 var to = new MailAddressCollection();
-                if (Header("To") != null) to.Add(Header("To"));
+                string header = Header("To");
+                if (header != null) to.Add(header);
                 return new RDORecipients { items = to.Select(a => new RDORecipient { Address = a.Address }).ToList() };
             }
         }
