@@ -20,18 +20,18 @@ namespace velmeTor.Tests
         public void Dispose() => Directory.Delete(home, true);
 
         [Fact]
-        public void HeadersKeepFoldedLinesAndMatchNamesCaseSensitively()
+        public void HeadersKeepFoldedLinesAndMatchNamesInAnyCase()
         {
             string eml = Path.Combine(home, "folded.eml");
             File.WriteAllText(eml, "Delivered-To: first@example.com\nX-Note: one\n\ttwo\nDelivered-To: second@example.com\n\nbody\n");
             var mail = new RDOMail(eml);
             Assert.Equal(new[] { "first@example.com", "second@example.com" }, MiteNexHelper.Headers(mail, "Delivered-To"));
             Assert.Equal("one\r\n\ttwo", Assert.Single(MiteNexHelper.Headers(mail, "X-Note")));
-            Assert.Empty(MiteNexHelper.Headers(mail, "delivered-to"));
+            Assert.Equal(new[] { "first@example.com", "second@example.com" }, MiteNexHelper.Headers(mail, "delivered-to"));
         }
 
         [Fact]
-        public void IniSkipsCommentsStripsOuterQuotesKeepsTheFirstDuplicateAndDropsBlankValues()
+        public void IniSkipsCommentsStripsOuterQuotesKeepsTheFirstDuplicateDropsBlankValuesAndEncryptsOnlyTheSavedPass()
         {
             string ini = Path.Combine(home, "miteNex-OL", "mitenex.ini");
             File.WriteAllText(ini, "; Server=comment\n# Port=1\n' User=x\nServer = \"archiv=1\"\nPort='8080'\nServer=second\nnothing\n");
@@ -46,6 +46,13 @@ namespace velmeTor.Tests
             properties.reload();
             Assert.Null(properties.get("Port"));
             Assert.Equal("fallback", properties.get("Port", "fallback"));
+
+            properties.set("Pass", "geheim");
+            properties.Save();
+            properties.Save();
+            Assert.Equal("geheim", properties.get("Pass"));
+            properties.reload();
+            Assert.Equal("geheim", properties.get("Pass"));
         }
 
         [Fact]

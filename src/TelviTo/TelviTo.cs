@@ -129,7 +129,8 @@ namespace TelviTo
 
         /// <summary>
         /// Sends the query as search type 4 with TypeNameHandling.All, so the JSON includes $type
-        /// entries that the server has to accept. lastResult is built here but never sent.
+        /// entries that the server has to accept. lastResult is never sent; it is the empty result
+        /// returned when the server does not answer with OK.
         /// </summary>
         public MiteNexResult searchMail(string query)
         {
@@ -145,7 +146,7 @@ namespace TelviTo
 
             jsonString = postCommand(postURL, jsonString);
 
-            var result = JsonConvert.DeserializeObject<MiteNexResult>(jsonString);
+            var result = jsonString == null ? lastResult : JsonConvert.DeserializeObject<MiteNexResult>(jsonString);
             return result;
 
         }
@@ -172,7 +173,7 @@ namespace TelviTo
             // 2 bytes.
             httpWebRequest.ContentLength = byteData.Length;
 
-            // Stays null unless the status is OK. Callers then pass null to DeserializeObject.
+            // Stays null unless the status is OK. Callers then return false or an empty result.
             string strResponce = null;
             using (Stream reqStream = httpWebRequest.GetRequestStream())
             {
@@ -207,7 +208,7 @@ namespace TelviTo
             string jsonString = JsonConvert.SerializeObject(email);
             jsonString = postCommand(postURL, jsonString);
 
-            return JsonConvert.DeserializeObject<bool>(jsonString);
+            return jsonString != null && JsonConvert.DeserializeObject<bool>(jsonString);
         }
 
         /// <summary>
@@ -222,7 +223,7 @@ namespace TelviTo
             string jsonString = JsonConvert.SerializeObject(email);
             jsonString = postCommand(postURL, jsonString);
 
-            return JsonConvert.DeserializeObject<bool>(jsonString);
+            return jsonString != null && JsonConvert.DeserializeObject<bool>(jsonString);
         }
 
         /// <summary>
@@ -237,7 +238,7 @@ namespace TelviTo
             string jsonString = JsonConvert.SerializeObject(email);
             jsonString = postCommand(postURL, jsonString);
 
-            return JsonConvert.DeserializeObject<bool>(jsonString);
+            return jsonString != null && JsonConvert.DeserializeObject<bool>(jsonString);
         }
     }
 

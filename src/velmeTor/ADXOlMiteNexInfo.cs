@@ -84,7 +84,7 @@ namespace velmeTor
 
         static string clause(string field, string value) => field + ":\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
-        static MiteNexMail firstHit(string query) => miteNexApi.searchMail(query).getResultMails().Values.FirstOrDefault();
+        static MiteNexMail firstHit(string query) => miteNexApi.searchMail(query).getResultMails()?.Values.FirstOrDefault();
 
         /// <summary>The checksum of the archived mail with that subject, sender, first recipient and sent time, or null.</summary>
         public string searchForChecksum(string subject, string sender, string receiver, DateTime sentOn)

@@ -134,6 +134,7 @@ namespace velmeTor {
                     }
                     catch (COMException)
                     {
+                        infoForm.doNoSelection();
                         return;
                     }
 

@@ -105,13 +105,13 @@ namespace velmeTor
                 // Blank values are dropped, so they come back as missing after a reload.
                 if (!string.IsNullOrWhiteSpace(list[key]))
                 {
+                    string value = list[key];
                     if (key.CompareTo("Pass") == 0)
                     {
-                        // Encrypts Pass in the dictionary itself. A second Save without a reload
-                        // in between encrypts it again, and get("Pass") then returns ciphertext.
-                        list[key] = list[key].Protect();
+                        // Only the written Pass is encrypted; the dictionary keeps the plain text.
+                        value = value.Protect();
                     }
-                    sw.WriteLine(key + "=" + list[key]);
+                    sw.WriteLine(key + "=" + value);
                 }
             }
             sw.Close();

@@ -139,6 +139,7 @@ namespace velmeTor
             SHA256 mySHA256 = new SHA256Managed();
             byte[] msgarray = Encoding.UTF8.GetBytes(msgid);
             msgarray = mySHA256.ComputeHash(msgarray);
+            mySHA256.Dispose();
 
             foreach (byte h in msgarray)
             {
@@ -155,7 +156,7 @@ namespace velmeTor
 
         public static ILookup<string, string> HeaderLookup(IRDOMail mailItem, string headerString)
         {
-            return Regex.Matches(headerString, HeaderRegex, RegexOptions.Multiline).Cast<Match>().ToLookup(match => match.Groups["header_key"].Value, match => match.Groups["header_value"].Value);
+            return Regex.Matches(headerString, HeaderRegex, RegexOptions.Multiline).Cast<Match>().ToLookup(match => match.Groups["header_key"].Value, match => match.Groups["header_value"].Value, StringComparer.OrdinalIgnoreCase);
         }
 
         public static string[] Headers(IRDOMail mailItem, string name)
@@ -168,8 +169,7 @@ namespace velmeTor
 
             ILookup<string, string> headers = HeaderLookup(mailItem, headerString);
 
-            // Header names are matched case-sensitively here, so "delivered-to" would not be
-            // found.
+            // Header names are matched in any letter case, so "delivered-to" is found too.
             if (headers.Contains(name))
             {
                 return headers[name].ToArray();

@@ -34,7 +34,7 @@ namespace velmeTor
             Controls.Add(layout);
         }
 
-        /// <summary>Saves the boxes to the ini, then reloads it, since Save leaves Pass encrypted in memory.</summary>
+        /// <summary>Saves the boxes to the ini, then reloads it.</summary>
         public override void Apply()
         {
             foreach (var box in boxes) properties.set(box.Key, box.Value.Text);
