@@ -1,5 +1,5 @@
 // Stand-in for the company's mail archive server, which cannot be had here: it speaks the archive
-// protocol of shared/DESIGN.md over HttpListener and keeps the records of an archive.json in memory.
+// protocol over HttpListener and keeps the records of an archive.json in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for Outlook itself, which cannot run here: a plain window that lists the .eml files of a
-// folder, loads the registered add-ins and raises their events, as DESIGN.md's host part says.
+// folder, loads the registered add-ins and raises their events.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
