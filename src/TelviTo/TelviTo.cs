@@ -14,7 +14,7 @@ namespace TelviTo
     /// </summary>
     internal class MiteNexApi
     {
-        private string API_URL = "";
+        private string apiUrl = "";
 
         private CookieContainer cookieJar = new CookieContainer();
         public string username { get; set; }
@@ -24,7 +24,7 @@ namespace TelviTo
 
         public void setApiUrl(string url)
         {
-            API_URL = url;
+            apiUrl = url;
         }
 
         /// <summary>
@@ -48,12 +48,11 @@ namespace TelviTo
         /// </summary>
         public void connect()
         {
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(API_URL + "connect/"); ;
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(apiUrl + "connect/");
             httpWebRequest.CookieContainer = cookieJar;
             setCredentials(httpWebRequest);
 
-            HttpWebResponse httpResponse;
-            httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             if(httpResponse.StatusCode == HttpStatusCode.OK)
             {
                 using (Stream resStream = httpResponse.GetResponseStream())
@@ -75,12 +74,11 @@ namespace TelviTo
         /// </summary>
         public void disconnect()
         {
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(API_URL + "disconnect/"); ;
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(apiUrl + "disconnect/");
             httpWebRequest.CookieContainer = cookieJar;
             setCredentials(httpWebRequest);
 
-            HttpWebResponse httpResponse;
-            httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             if (httpResponse.StatusCode == HttpStatusCode.OK)
             {
                 using (Stream resStream = httpResponse.GetResponseStream())
@@ -115,7 +113,7 @@ namespace TelviTo
         /// never sent.
         /// </summary>
         private void checkConnected(HttpWebRequest httpWebRequest)
-            {
+        {
             if (connected)
             {
                 httpWebRequest.CookieContainer = cookieJar;
@@ -129,25 +127,21 @@ namespace TelviTo
 
         /// <summary>
         /// Sends the query as search type 4 with TypeNameHandling.All, so the JSON includes $type
-        /// entries that the server has to accept. lastResult is never sent; it is the empty result
-        /// returned when the server does not answer with OK.
+        /// entries that the server has to accept. emptyResult is returned when the server does not
+        /// answer with OK.
         /// </summary>
         public MiteNexResult searchMail(string query)
         {
-            string postURL = API_URL + "searchMail";
+            string postURL = apiUrl + "searchMail";
             SearchTypes search = new SearchTypes();
-            MiteNexResult lastResult = new MiteNexResult();
+            MiteNexResult emptyResult = new MiteNexResult();
             search.searchString = query;
 
-            string jsonString = "";
-            var dd = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
-            jsonString = JsonConvert.SerializeObject(search, dd);
-
+            string jsonString = JsonConvert.SerializeObject(search, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All });
 
             jsonString = postCommand(postURL, jsonString);
 
-            var result = jsonString == null ? lastResult : JsonConvert.DeserializeObject<MiteNexResult>(jsonString);
-            return result;
+            return jsonString == null ? emptyResult : JsonConvert.DeserializeObject<MiteNexResult>(jsonString);
 
         }
 
@@ -174,7 +168,7 @@ namespace TelviTo
             httpWebRequest.ContentLength = byteData.Length;
 
             // Stays null unless the status is OK. Callers then return false or an empty result.
-            string strResponce = null;
+            string strResponse = null;
             using (Stream reqStream = httpWebRequest.GetRequestStream())
             {
                 reqStream.Write(byteData, 0, byteData.Length);
@@ -187,11 +181,11 @@ namespace TelviTo
                 using (Stream resStream = httpResponse.GetResponseStream())
                 {
                     StreamReader reader = new StreamReader(resStream, System.Text.Encoding.UTF8);
-                    strResponce = reader.ReadToEnd();
+                    strResponse = reader.ReadToEnd();
                 }
             }
 
-            return strResponce;
+            return strResponse;
         }
 
         /// <summary>
@@ -201,7 +195,7 @@ namespace TelviTo
         /// <returns>true if the mail is marked for deletion</returns>
         public bool markDeletion(MiteNexMailDAO email)
         {
-            string postURL = API_URL + "markDeletion";
+            string postURL = apiUrl + "markDeletion";
 
             // Serializes both id and archiveTs, and the server reads the mail identity from them.
             // The same shape is used by undoDeletion and skipDeadLine.
@@ -218,7 +212,7 @@ namespace TelviTo
         /// <returns>true if the mail is removed from deletion</returns>
         public bool undoDeletion(MiteNexMailDAO email)
         {
-            string postURL = API_URL + "undoDeletion";
+            string postURL = apiUrl + "undoDeletion";
 
             string jsonString = JsonConvert.SerializeObject(email);
             jsonString = postCommand(postURL, jsonString);
@@ -233,7 +227,7 @@ namespace TelviTo
         /// <returns>true if the mail is postponed for deletion</returns>
         public bool skipDeadLine(MiteNexMailDAO email)
         {
-            string postURL = API_URL + "skipDeadLine";
+            string postURL = apiUrl + "skipDeadLine";
 
             string jsonString = JsonConvert.SerializeObject(email);
             jsonString = postCommand(postURL, jsonString);
