@@ -25,13 +25,11 @@ namespace velmeTor
             byte[] data = Encoding.UTF8.GetBytes(clearText);
             // A null or empty entropy means no entropy. Unprotect has to treat it exactly the same
             // way, or decryption fails.
-            byte[] entropy = string.IsNullOrEmpty(optionalEntropy) ? (byte[])null : Encoding.UTF8.GetBytes(optionalEntropy);
+            byte[] entropy = string.IsNullOrEmpty(optionalEntropy) ? null : Encoding.UTF8.GetBytes(optionalEntropy);
 
             // ProtectedData is in the System.Security DLL
             // We are encrypting the data using the Windows Data Protection Api (DPAPI) 
-            string encrypted = Convert.ToBase64String(ProtectedData.Protect(data, entropy, scope));
-          
-            return encrypted;
+            return Convert.ToBase64String(ProtectedData.Protect(data, entropy, scope));
         }
 
         /// <summary>
@@ -50,14 +48,13 @@ namespace velmeTor
  
             // Reverse the process demonstrated by Protect
             byte[] data = Convert.FromBase64String(encryptedText);
-            byte[] entropy = string.IsNullOrEmpty(optionalEntropy) ? (byte[])null : Encoding.UTF8.GetBytes(optionalEntropy);
+            byte[] entropy = string.IsNullOrEmpty(optionalEntropy) ? null : Encoding.UTF8.GetBytes(optionalEntropy);
             // Throws a CryptographicException when the data was protected by another user or with
             // different entropy.
             byte[] plainBytes = ProtectedData.Unprotect(data, entropy, scope);
-            string plainText = Encoding.UTF8.GetString(plainBytes);
 
             // Return the decrypted data
-            return plainText;
+            return Encoding.UTF8.GetString(plainBytes);
         }
     }
 }
