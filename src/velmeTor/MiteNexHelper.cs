@@ -18,7 +18,7 @@ namespace velmeTor
         /// Matches one header per line. Folded continuation lines, CRLF followed by a space or tab,
         /// are kept inside the value, and each line has to end in CRLF.
         /// </summary>
-        private const string HeaderRegex = "^(?<header_key>[-A-Za-z0-9]+)(?<seperator>:[ \\t]*)(?<header_value>([^\r\n]|\r\n[ \t]+)*)(?<terminator>\r\n)";
+        private const string HeaderRegex = "^(?<header_key>[-A-Za-z0-9]+)(?<separator>:[ \\t]*)(?<header_value>([^\r\n]|\r\n[ \t]+)*)(?<terminator>\r\n)";
         private const string TransportMessageHeadersSchema = "http://schemas.microsoft.com/mapi/proptag/0x007D001E";
 
         /// <summary>
@@ -183,11 +183,11 @@ namespace velmeTor
 
             String[] resultHeader = MiteNexHelper.Headers(item, "Delivered-To");
 
-            string messageid = "";
+            string deliveredTo = "";
 
             if (resultHeader != null && resultHeader.Length != 0)
             {
-                messageid = resultHeader[0];
+                deliveredTo = resultHeader[0];
             }
 
             // Reads the Internet message id property. It can be null, and concatenation then
@@ -196,7 +196,7 @@ namespace velmeTor
             
             if (addReceivedBy)
             {
-                return id + messageid;
+                return id + deliveredTo;
             }
             return id;
         }
