@@ -3,7 +3,6 @@ using AddinExpress.OL;
 using Microsoft.Office.Interop.Outlook;
 using System;
 using System.ComponentModel;
-using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -23,9 +22,7 @@ namespace velmeTor {
 
             // Sets the UI culture to the thread's format culture, so resources load in the user's
             // regional language.
-            CultureInfo ci = 
-              System.Threading.Thread.CurrentThread.CurrentCulture;
-            System.Threading.Thread.CurrentThread.CurrentUICulture = ci;
+            Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
 
 			InitializeComponent();
 		}
@@ -54,7 +51,7 @@ namespace velmeTor {
 			base.UninstallControls();
 		}
 
-		public static AddinModule CurrentInstance {
+		public static new AddinModule CurrentInstance {
 			get {
 				return ADXAddinModule.CurrentInstance as AddinModule;
 			}
@@ -111,8 +108,7 @@ namespace velmeTor {
             try
             {
                 // Skips everything when no info pane is shown for this explorer.
-                System.Windows.Forms.Form x = this.adxOlFormsCollectionItem1.GetForm(explorer);
-                if (x is ADXOlMiteNexInfo) infoForm = x as ADXOlMiteNexInfo;
+                infoForm = this.adxOlFormsCollectionItem1.GetForm(explorer) as ADXOlMiteNexInfo;
 
                 if (infoForm != null)
                 {
