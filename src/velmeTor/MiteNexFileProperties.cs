@@ -45,13 +45,12 @@ namespace velmeTor
             string serverPass = get("Pass");
             if (serverString == null || serverPort == null || serverSSL == null || serverApiPath == null || serverUser == null || serverPass == null)
                 return null;
-            return ((serverString.GetHashCode() +
+            return (serverString.GetHashCode() +
                 serverPort.GetHashCode() +
                 serverSSL.GetHashCode() +
                 serverApiPath.GetHashCode() +
                 serverUser.GetHashCode() +
-                serverPass.GetHashCode())
-                ).ToString();
+                serverPass.GetHashCode()).ToString();
         }
 
         public static string getUserDir()
